@@ -504,6 +504,7 @@ namespace SuperFastVideoTrimmer.Core
                     
                     await RunProcessAsync(_ffmpegPath, argsPart);
                     partFiles.Add(partFile);
+                    progress?.Report((double)partFiles.Count / sections.Count);
                 }
 
                 // An empty sections list leaves no parts and takes the concat branch with an empty

@@ -69,6 +69,7 @@ namespace SuperFastVideoTrimmer.Core
                     // still deletes the parts already written.
                     if (!result.Success) return result;
                     partFiles.Add(partFile);
+                    progress?.Report((double)partFiles.Count / sections.Count);
                 }
 
                 // 2. Concat (Merge)
