@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using SuperFastVideoTrimmer.Core.Models;
-using SuperFastVideoTrimmer.Core.Services;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 

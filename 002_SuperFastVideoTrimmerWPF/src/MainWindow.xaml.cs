@@ -352,6 +352,16 @@ namespace SuperFastVideoTrimmer.WPF
                 TogglePlayback();
                 e.Handled = true;
             }
+            else if (e.Key == Key.O && Keyboard.Modifiers == ModifierKeys.Control)  // Open video
+            {
+                OnOpenVideo(sender, e);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.E && Keyboard.Modifiers == ModifierKeys.Control && ExportButton.IsEnabled)  // Export
+            {
+                OnExport(sender, e);
+                e.Handled = true;
+            }
             else if (e.Key == Key.I)  // Set start
             {
                 OnSetStart(sender, e);
@@ -1684,7 +1694,7 @@ namespace SuperFastVideoTrimmer.WPF
         /// <summary>
         /// Rebuilds every list row from _sections in order, so row index and section index match,
         /// which OnRemoveSection relies on. The row colour is green only when AnalyzeSection
-        /// reports Lossless; any other status, including the default-constructed analysis used when
+        /// reports Green; any other status, including the default-constructed analysis used when
         /// no keyframes are loaded, is orange.
         /// </summary>
         private void RefreshSectionList()
@@ -1707,7 +1717,7 @@ namespace SuperFastVideoTrimmer.WPF
                     OrderText = $"#{i+1}",
                     DisplayText = FormatTime(s.StartTime) + " → " + FormatTime(s.EndTime),
                     DurationText = FormatTime(s.Duration),
-                    StatusColor = analysis.Status == SectionEncodeStatus.Lossless 
+                    StatusColor = analysis.Status == SectionEncodeStatus.Green 
                         ? new SolidColorBrush(Colors.Green) 
                         : new SolidColorBrush(Colors.Orange)
                 });
@@ -1789,6 +1799,19 @@ namespace SuperFastVideoTrimmer.WPF
 
         private void OnSectionDragEnter(object sender, DragEventArgs e)
         {
+        }
+
+        /// <summary>
+        /// Starts the reorder drag that OnSectionDrop completes, carrying the selected row's index
+        /// as text, when the pointer moves with the left button held over that row.
+        /// </summary>
+        private void OnSectionMouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.LeftButton == MouseButtonState.Pressed &&
+                ItemsControl.ContainerFromElement(SectionList, (DependencyObject)e.OriginalSource) is ListBoxItem { IsSelected: true })
+            {
+                DragDrop.DoDragDrop(SectionList, SectionList.SelectedIndex.ToString(), DragDropEffects.Move);
+            }
         }
 
         /// <summary>
@@ -2494,7 +2517,7 @@ namespace SuperFastVideoTrimmer.WPF
         }
         /// <summary>
         /// Crop mode always wins. Otherwise "Partial Re-encode" appears when any section is
-        /// classified PartialReencode, and "Full Copy" when none is. All texts here are
+        /// classified Orange, and "Full Copy" when none is. All texts here are
         /// English-only.
         /// </summary>
         private void UpdateEncodeModeLabel()
@@ -2513,7 +2536,7 @@ namespace SuperFastVideoTrimmer.WPF
             {
                 // Runs AnalyzeSection for each section on every refresh until one needs
                 // re-encoding.
-                bool needsReencoding = _sections.Any(s => _engine.AnalyzeSection(s, _keyframes).Status == SectionEncodeStatus.PartialReencode);
+                bool needsReencoding = _sections.Any(s => _engine.AnalyzeSection(s, _keyframes).Status == SectionEncodeStatus.Orange);
                 EncodeModeLabel.Text = needsReencoding ? "Partial Re-encode" : "Full Copy (Fastest)";
                 EncodeModeLabel.Foreground = needsReencoding
                     ? new SolidColorBrush(Colors.Orange)
