@@ -66,7 +66,7 @@ namespace SuperFastVideoTrimmer.WPF
                 InstructionsHeader.Text = "セットアップ手順:";
                 InstStep1.Text = "1. 上記リンクから FFmpeg 4.4 系の Shared Build (共有ビルド) をダウンロードします";
                 InstStep2.Text = "2. アーカイブから ffmpeg.exe, ffprobe.exe および すべての .dll ファイル群 (avcodec-58.dll 等) を解凍します";
-                InstStep3.Text = "3. 解凍したすべてのファイル (exeとdll) を、アプリと同じ場所 of \\bin フォルダに配置します";
+                InstStep3.Text = "3. 解凍したすべてのファイル (exeとdll) を、アプリと同じ場所の \\bin フォルダに配置します";
                 InstStep4.Text = "4. 下の「再チェック (Re-check)」ボタンをクリックします";
                 FoundMessageText.Text = "FFmpeg が検出されました！このウィンドウを閉じてアプリを開始できます。";
                 RecheckButton.Content = "再チェック (Re-check)";
