@@ -481,7 +481,7 @@ namespace SuperFastVideoTrimmer.Core
         public async Task<TrimResult> ExecuteCropRenderAsync(string inputPath, string outputPath, List<TrimSection> sections, CropInfo crop, IProgress<double>? progress = null)
         {
             // Every section is re-encoded with the crop filter from CropInfo, using libx264 at CRF
-            // 23 and copied audio, so all parts share encoder settings and can be joined by stream
+            // 23 and re-encoded audio, so all parts share encoder settings and can be joined by stream
             // copy. Sections are processed in list order, which becomes their order in the output.
             var partFiles = new List<string>();
             try
@@ -500,7 +500,7 @@ namespace SuperFastVideoTrimmer.Core
                                       $"-to {sec.EndTime.ToString(CultureInfo.InvariantCulture)} " +
                                       $"-i \"{inputPath}\" " +
                                       $"-vf \"{crop.ToFFmpegFilterString()}\" " +
-                                      $"-c:v libx264 -crf 23 -c:a copy \"{partFile}\"";
+                                      $"-c:v libx264 -crf 23 \"{partFile}\"";
                     
                     await RunProcessAsync(_ffmpegPath, argsPart);
                     partFiles.Add(partFile);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -227,6 +228,9 @@ namespace SuperFastVideoTrimmer.Tests
             Assert.True(result.Success, result.ErrorMessage);
             string size = Clips.Run("ffprobe", $"-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 \"{output}\"");
             Assert.Equal("160,120", size.Trim());
+            Assert.InRange(await _ffmpeg.GetDurationAsync(output), 1.75, 2.25);
+            string videoStart = Clips.Run("ffprobe", $"-v error -select_streams v:0 -show_entries stream=start_time -of csv=p=0 \"{output}\"");
+            Assert.InRange(double.Parse(videoStart.Trim(), CultureInfo.InvariantCulture), -0.25, 0.25);
             Assert.Equal(new[] { 0.5, 1.0 }, progress.Values);
             AssertNoPartsLeft();
         }
