@@ -409,6 +409,7 @@ namespace SuperFastVideoTrimmer.WPF
         {
             var dialog = new FFmpegMissingWindow(_ffmpeg, _isJapanese);
             dialog.ShowDialog();
+            if (dialog.FFmpegFound) SetUIEnabled(true);
         }
 
         // ============================================================
@@ -417,8 +418,8 @@ namespace SuperFastVideoTrimmer.WPF
 
         private void OnOpenVideo(object sender, RoutedEventArgs e)
         {
-            // Uses the same availability test as the startup check but only shows the dialog; it
-            // does not change which controls are enabled.
+            // Uses the same availability test as the startup check and shows the dialog; a
+            // successful recheck there enables export and snap, but the file is not opened.
             if (!_ffmpeg.CheckAllExist() || !App.FFmpegDllsFound)
             {
                 ShowFFmpegMissingDialog();

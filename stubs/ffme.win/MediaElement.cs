@@ -23,7 +23,8 @@ namespace Unosquare.FFME
         private readonly System.Windows.Controls.MediaElement _player = new()
         {
             LoadedBehavior = MediaState.Manual,
-            UnloadedBehavior = MediaState.Manual
+            UnloadedBehavior = MediaState.Manual,
+            ScrubbingEnabled = true
         };
         private TaskCompletionSource<bool>? _opening;
 
@@ -66,6 +67,7 @@ namespace Unosquare.FFME
         public Task<bool> Open(Uri source)
         {
             _opening = new TaskCompletionSource<bool>();
+            _player.Close();
             _player.Source = source;
             _player.Pause();
             return _opening.Task;
