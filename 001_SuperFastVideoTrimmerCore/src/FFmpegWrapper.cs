@@ -192,13 +192,13 @@ namespace SuperFastVideoTrimmer.Core
             }
 
             // Finding zero or one keyframe triggers a second, slower pass that reads every frame
-            // and prints key_frame and pkt_pts_time pairs. A row counts only when its first field
+            // and prints key_frame and pts_time pairs. A row counts only when its first field
             // is "1" and its second parses, so "1,4.004" adds 4.004 while "0,4.037" is skipped.
             if (timestamps.Count <= 1)
             {
                 // Fallback: read every frame and keep those flagged as keyframes
                 timestamps.Clear();
-                string fallbackArgs = $"-v error -select_streams v:0 -show_entries frame=key_frame,pkt_pts_time -of csv=p=0 \"{inputPath}\"";
+                string fallbackArgs = $"-v error -select_streams v:0 -show_entries frame=key_frame,pts_time -of csv=p=0 \"{inputPath}\"";
                 string fallbackOutput = await RunProcessAsync(_ffprobePath, fallbackArgs);
                 string[] fallbackLines = fallbackOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in fallbackLines)
@@ -333,6 +333,13 @@ namespace SuperFastVideoTrimmer.Core
             // re-encoded parts to the copied body; without a video stream the profile arguments
             // are empty.
             var videoStream = metadata.Streams.FirstOrDefault(s => s.CodecType == "video");
+            // The re-encoded parts are written in the source's own codecs, so they can be joined
+            // to the copied body by stream copy. ffmpeg picks its default encoder for a codec name
+            // (libx264 for h264, libx265 for hevc); for opus that one is experimental, so libopus
+            // is named instead.
+            var audioStream = metadata.Streams.FirstOrDefault(s => s.CodecType == "audio");
+            string videoCodec = IsPlainToken(videoStream?.CodecName) ? videoStream!.CodecName : "libx264";
+            string audioParam = audioStream?.CodecName == "opus" ? " -c:a libopus" : IsPlainToken(audioStream?.CodecName) ? $" -c:a {audioStream!.CodecName}" : "";
             var partFiles = new List<string>();
             int fileIndex = 0;
 
@@ -368,13 +375,13 @@ namespace SuperFastVideoTrimmer.Core
                     string cfrParam = isVfr ? " -fps_mode cfr" : "";
                     string argsWhole = $"-y -ss {section.StartTime.ToString(CultureInfo.InvariantCulture)} " +
                                        $"-to {section.EndTime.ToString(CultureInfo.InvariantCulture)} " +
-                                       $"-i \"{inputPath}\" -c:v libx264 {profileArgs}{cfrParam} " +
+                                       $"-i \"{inputPath}\" -c:v {videoCodec}{audioParam} {profileArgs}{cfrParam} " +
                                        $"-avoid_negative_ts make_zero -async 1 \"{wholePart}\"";
                     // Placing -ss and -to before -i makes them input options, so ffmpeg seeks in
                     // the source. -avoid_negative_ts make_zero shifts the part's timestamps so
                     // each part begins at zero before the parts are joined.
-                    await RunProcessAsync(_ffmpegPath, argsWhole);
                     partFiles.Add(wholePart);
+                    await RunProcessAsync(_ffmpegPath, argsWhole);
                 }
                 else
                 {
@@ -388,10 +395,10 @@ namespace SuperFastVideoTrimmer.Core
                         string cfrParam = isVfr ? " -fps_mode cfr" : "";
                         string argsHead = $"-y -ss {section.StartTime.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-to {kNext1.ToString(CultureInfo.InvariantCulture)} " +
-                                          $"-i \"{inputPath}\" -c:v libx264 {profileArgs}{cfrParam} " +
+                                          $"-i \"{inputPath}\" -c:v {videoCodec}{audioParam} {profileArgs}{cfrParam} " +
                                           $"-avoid_negative_ts make_zero -async 1 \"{headPart}\"";
-                        await RunProcessAsync(_ffmpegPath, argsHead);
                         partFiles.Add(headPart);
+                        await RunProcessAsync(_ffmpegPath, argsHead);
                     }
 
                     // 2. BODY part: Lossless copy from next keyframe to previous keyframe
@@ -403,8 +410,8 @@ namespace SuperFastVideoTrimmer.Core
                         string argsBody = $"-y -ss {kNext1.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-to {kPreEnd.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-i \"{inputPath}\" -c copy -avoid_negative_ts make_zero \"{bodyPart}\"";
-                        await RunProcessAsync(_ffmpegPath, argsBody);
                         partFiles.Add(bodyPart);
+                        await RunProcessAsync(_ffmpegPath, argsBody);
                     }
 
                     // 3. TAIL part: Re-encode from previous keyframe to requested end
@@ -418,10 +425,10 @@ namespace SuperFastVideoTrimmer.Core
                         string cfrParam = isVfr ? " -fps_mode cfr" : "";
                         string argsTail = $"-y -ss {kPreEnd.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-to {section.EndTime.ToString(CultureInfo.InvariantCulture)} " +
-                                          $"-i \"{inputPath}\" -c:v libx264 {profileArgs}{cfrParam} " +
+                                          $"-i \"{inputPath}\" -c:v {videoCodec}{audioParam} {profileArgs}{cfrParam} " +
                                           $"-avoid_negative_ts make_zero -async 1 \"{tailPart}\"";
-                        await RunProcessAsync(_ffmpegPath, argsTail);
                         partFiles.Add(tailPart);
+                        await RunProcessAsync(_ffmpegPath, argsTail);
                     }
                 }
 
@@ -435,8 +442,8 @@ namespace SuperFastVideoTrimmer.Core
                     string argsWhole = $"-y -ss {section.StartTime.ToString(CultureInfo.InvariantCulture)} " +
                                        $"-to {section.EndTime.ToString(CultureInfo.InvariantCulture)} " +
                                        $"-i \"{inputPath}\" -c copy -avoid_negative_ts make_zero \"{wholePart}\"";
-                    await RunProcessAsync(_ffmpegPath, argsWhole);
                     partFiles.Add(wholePart);
+                    await RunProcessAsync(_ffmpegPath, argsWhole);
                 }
 
                 // A single part is copied to the output, overwriting any existing file, and the
@@ -502,8 +509,8 @@ namespace SuperFastVideoTrimmer.Core
                                       $"-vf \"{crop.ToFFmpegFilterString()}\" " +
                                       $"-c:v libx264 -crf 23 \"{partFile}\"";
                     
-                    await RunProcessAsync(_ffmpegPath, argsPart);
                     partFiles.Add(partFile);
+                    await RunProcessAsync(_ffmpegPath, argsPart);
                     progress?.Report((double)partFiles.Count / sections.Count);
                 }
 
@@ -573,9 +580,9 @@ namespace SuperFastVideoTrimmer.Core
         }
 
         /// <summary>
-        /// Builds libx264 options that match the source's profile, level and pixel format, so the
+        /// Builds encoder options that match the source's profile, level and pixel format, so the
         /// re-encoded head and tail carry the same stream parameters as the copied body. It returns
-        /// "" or a string starting with a space, which is appended right after "-c:v libx264 ".
+        /// "" or a string starting with a space, which is appended right after the codec options.
         /// </summary>
         private string BuildProfileArgs(StreamInfo? videoStream)
         {

@@ -63,12 +63,12 @@ namespace SuperFastVideoTrimmer.Core
                     // part never overwrites another's.
                     string partFile = GetTempPath(inputPath, "section", ref fileIndex);
                     
+                    partFiles.Add(partFile);
                     var result = await _ffmpeg.ExecuteSmartRenderAsync(inputPath, partFile, section, keyframes, metadata, isVfr, progress: progress);
                     
                     // A failed section returns its own result right away, and the finally block
-                    // still deletes the parts already written.
+                    // still deletes its part, if written, and the parts written before it.
                     if (!result.Success) return result;
-                    partFiles.Add(partFile);
                     progress?.Report((double)partFiles.Count / sections.Count);
                 }
 

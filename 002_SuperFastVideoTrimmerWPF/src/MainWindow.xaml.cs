@@ -107,7 +107,7 @@ namespace SuperFastVideoTrimmer.WPF
         /// <summary>
         /// Crop rectangle in source video pixels, not in screen units. It stays null until a drag
         /// of more than 5 display pixels in each direction finishes, and it is cleared when crop
-        /// mode is turned off.
+        /// mode is turned off or a video is loaded.
         /// </summary>
         private CropInfo? _cropInfo;
         /// <summary>
@@ -613,10 +613,10 @@ namespace SuperFastVideoTrimmer.WPF
         }
 
         /// <summary>
-        /// Three probes run one after another: metadata, keyframes, duration. Section and playhead
-        /// state is reset only after they have run, so an exception in the first two probes leaves
-        /// the previous sections in place. The player opens the file last, and its MediaOpened
-        /// event then triggers the first timeline draw.
+        /// Three probes run one after another: metadata, keyframes, duration. Their results are
+        /// stored and section, crop and playhead state is reset only after all three have run, so
+        /// an exception in a probe leaves the previous video's state in place. The player opens the
+        /// file last, and its MediaOpened event then triggers the first timeline draw.
         /// </summary>
         private async void LoadVideo(string path)
         {
@@ -639,11 +639,14 @@ namespace SuperFastVideoTrimmer.WPF
             try
             {
                 // Get metadata
-                _metadata = await _ffmpeg.GetVideoMetadataAsync(path);
+                var metadata = await _ffmpeg.GetVideoMetadataAsync(path);
                 // Keyframe timestamps feed the timeline markers, snapping and the per-section
                 // analysis; their count appears in the info line.
-                _keyframes = await _ffmpeg.GetKeyframesAsync(path);
-                _duration = await _ffmpeg.GetDurationAsync(path);
+                var keyframes = await _ffmpeg.GetKeyframesAsync(path);
+                double duration = await _ffmpeg.GetDurationAsync(path);
+                _metadata = metadata;
+                _keyframes = keyframes;
+                _duration = duration;
 
                 // Set only after all three probes have returned, so UpdateStatusLabel never
                 // reports a path whose probes failed part-way.
@@ -659,6 +662,12 @@ namespace SuperFastVideoTrimmer.WPF
                 _trimStartTime = -1;
                 _trimEndTime = -1;
                 SectionList.ItemsSource = null;
+                // A crop rectangle is in the previous video's pixels, so it is discarded as when
+                // crop mode is turned off.
+                _cropInfo = null;
+                CropRect.Visibility = Visibility.Collapsed;
+                CropDimLabel.Visibility = Visibility.Collapsed;
+                CropInfoLabel.Text = "";
 
                 // Open in WPF player
                 await VideoPlayer.Open(new Uri(Path.GetFullPath(path)));
@@ -691,8 +700,8 @@ namespace SuperFastVideoTrimmer.WPF
             }
             catch (Exception ex)
             {
-                // Any exception from the probes or from opening the player lands here. The fields
-                // already assigned before the failure keep their new values.
+                // Any exception from the probes or from opening the player lands here. A failed
+                // probe leaves every field as it was; a failed open keeps the new values.
                 MessageBox.Show($"Failed to load video:\n\n{ex.Message}",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 StatusLabel.Text = "Error loading video";
@@ -1297,11 +1306,12 @@ namespace SuperFastVideoTrimmer.WPF
             else if (_isDraggingEndHandle)
             {
                 // Mirror of the start-handle case: the ceiling is the earliest section start at or
-                // after the current start, and snapping uses the previous keyframe.
+                // after the current start (none while the start is unset), and snapping uses the
+                // previous keyframe.
                 double maxE = _duration;
                 foreach (var s in _sections)
                 {
-                    if (s.StartTime >= _trimStartTime) maxE = Math.Min(maxE, s.StartTime);
+                    if (_trimStartTime >= 0 && s.StartTime >= _trimStartTime) maxE = Math.Min(maxE, s.StartTime);
                 }
 
                 if ((KeyframeSnapToggle.IsChecked ?? false) && _keyframes != null)

@@ -13,8 +13,8 @@ namespace SuperFastVideoTrimmer.Tests
 {
     /// <summary>
     /// Clips made once with ffmpeg's lavfi sources: 10 s at 25 fps with a keyframe every 2 s and
-    /// an AAC tone (no B-frames, so stream copies cut cleanly), the same without audio, and one
-    /// whose frame timing changes half-way.
+    /// an AAC tone (no B-frames, so stream copies cut cleanly), the same without audio, the same
+    /// in HEVC with an MP3 tone, and one whose frame timing changes half-way.
     /// </summary>
     public sealed class Clips : IDisposable
     {
@@ -29,6 +29,8 @@ namespace SuperFastVideoTrimmer.Tests
             const string x264 = "-c:v libx264 -g 50 -keyint_min 50 -sc_threshold 0 -bf 0 -pix_fmt yuv420p";
             Run("ffmpeg", $"-v error -y {video} -f lavfi -i sine=frequency=440:duration=10 {x264} -c:a aac -shortest \"{Main}\"");
             Run("ffmpeg", $"-v error -y {video} {x264} -an \"{Silent}\"");
+            Run("ffmpeg", $"-v error -y {video} -f lavfi -i sine=frequency=440:duration=10 -c:v libx265 -pix_fmt yuv420p " +
+                          $"-x265-params keyint=50:min-keyint=50:scenecut=0:bframes=0:log-level=error -c:a libmp3lame -shortest \"{Path.Combine(Dir, "hevc.mp4")}\"");
             Run("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=320x240:rate=25:duration=4 " +
                           $"-vf \"setpts='if(lt(N,50),N/25,2+(N-50)/5)/TB'\" -fps_mode vfr -c:v libx264 \"{Vfr}\"");
         }
@@ -162,20 +164,25 @@ namespace SuperFastVideoTrimmer.Tests
         }
 
         [Theory]
-        [InlineData(1.0, 7.0)]   // head, copied body and tail
-        [InlineData(2.5, 3.5)]   // both ends in one GOP: one whole re-encode
-        [InlineData(2.0, 6.0)]   // both ends on keyframes: copy
-        public async Task ExecuteSmartRenderAsync_CutsTheSectionAndRemovesItsParts(double start, double end)
+        [InlineData("main.mp4", 1.0, 7.0)]   // head, copied body and tail
+        [InlineData("main.mp4", 2.5, 3.5)]   // both ends in one GOP: one whole re-encode
+        [InlineData("main.mp4", 2.0, 6.0)]   // both ends on keyframes: copy
+        [InlineData("hevc.mp4", 1.0, 7.0)]   // the ends keep the source's HEVC and MP3 codecs
+        public async Task ExecuteSmartRenderAsync_CutsTheSectionAndRemovesItsParts(string clip, double start, double end)
         {
-            var metadata = await _ffmpeg.GetVideoMetadataAsync(_clips.Main);
-            var keyframes = await _ffmpeg.GetKeyframesAsync(_clips.Main);
-            string output = Output($"smart_{start}_{end}.mp4");
+            string input = Output(clip);
+            var metadata = await _ffmpeg.GetVideoMetadataAsync(input);
+            var keyframes = await _ffmpeg.GetKeyframesAsync(input);
+            string output = Output($"smart_{start}_{end}_{clip}");
 
-            var result = await _ffmpeg.ExecuteSmartRenderAsync(_clips.Main, output, new TrimSection(start, end), keyframes, metadata, false);
+            var result = await _ffmpeg.ExecuteSmartRenderAsync(input, output, new TrimSection(start, end), keyframes, metadata, false);
 
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Equal(output, result.OutputPath);
             Assert.InRange(await _ffmpeg.GetDurationAsync(output), end - start - 0.25, end - start + 0.25);
+            var codecs = (await _ffmpeg.GetVideoMetadataAsync(output)).Streams.Select(s => s.CodecName);
+            Assert.Equal(metadata.Streams.Select(s => s.CodecName), codecs);
+            Clips.Run("ffmpeg", $"-v error -xerror -i \"{output}\" -f null -");
             AssertNoPartsLeft();
         }
 
