@@ -913,10 +913,8 @@ namespace SuperFastVideoTrimmer.WPF
                     {
                         double innerStart = _keyframes.FindNextKeyframe(previewStart);
                         double innerEnd = _keyframes.FindPreviousKeyframe(previewEnd);
-                        bool startOnKeyframe = _keyframes.IsOnKeyframe(previewStart, 0.001);
-                        bool endOnKeyframe = _keyframes.IsOnKeyframe(previewEnd, 0.001);
-                        bool startNotOn = !startOnKeyframe;
-                        bool endNotOn = !endOnKeyframe;
+                        bool startNotOn = !_keyframes.IsOnKeyframe(previewStart, 0.001);
+                        bool endNotOn = !_keyframes.IsOnKeyframe(previewEnd, 0.001);
                         bool hasLosslessInside = innerStart < innerEnd;
 
                         // Example: if the start and end both miss keyframes and
@@ -1014,10 +1012,8 @@ namespace SuperFastVideoTrimmer.WPF
                 {
                     double innerStart = _keyframes.FindNextKeyframe(section.StartTime);
                     double innerEnd = _keyframes.FindPreviousKeyframe(section.EndTime);
-                    bool startOnKeyframe = _keyframes.IsOnKeyframe(section.StartTime, 0.001);
-                    bool endOnKeyframe = _keyframes.IsOnKeyframe(section.EndTime, 0.001);
-                    bool startNotOn = !startOnKeyframe;
-                    bool endNotOn = !endOnKeyframe;
+                    bool startNotOn = !_keyframes.IsOnKeyframe(section.StartTime, 0.001);
+                    bool endNotOn = !_keyframes.IsOnKeyframe(section.EndTime, 0.001);
                     bool hasLosslessInside = innerStart < innerEnd;
 
                     if (startNotOn && endNotOn && !hasLosslessInside)
@@ -1065,12 +1061,11 @@ namespace SuperFastVideoTrimmer.WPF
                 }
 
                 // Draggable start handle for section
-                const double handleWidth = 8;
                 // These handle rectangles, unlike the other shapes, leave hit testing on, which
                 // gives them the resize cursor and the start/end tooltips.
                 var startHandle = new System.Windows.Shapes.Rectangle
                 {
-                    Width = handleWidth,
+                    Width = HandleWidth,
                     Height = TimelineHeight - 16,
                     Fill = new SolidColorBrush(Color.FromArgb(204, 33, 150, 243)),
                     Cursor = System.Windows.Input.Cursors.SizeWE,
@@ -1084,7 +1079,7 @@ namespace SuperFastVideoTrimmer.WPF
                 // Draggable end handle for section
                 var endHandle = new System.Windows.Shapes.Rectangle
                 {
-                    Width = handleWidth,
+                    Width = HandleWidth,
                     Height = TimelineHeight - 16,
                     Fill = new SolidColorBrush(Color.FromArgb(204, 33, 150, 243)),
                     Cursor = System.Windows.Input.Cursors.SizeWE,
@@ -1415,10 +1410,9 @@ namespace SuperFastVideoTrimmer.WPF
                 if (PlaySelectedSectionsOnlyToggle.IsChecked == true && _sections.Count > 0)
                 {
                     // Check if current position is before or inside any section. Otherwise skip to first section.
-                    var currentPos = VideoPlayer.Position;
                     // Reads the player's own position rather than _currentTime, which may lag by
                     // up to one timer tick.
-                    double cur = currentPos.TotalSeconds;
+                    double cur = VideoPlayer.Position.TotalSeconds;
                     bool isInside = _sections.Any(s => cur >= s.StartTime && cur <= s.EndTime);
                     if (!isInside)
                     {
@@ -1550,8 +1544,7 @@ namespace SuperFastVideoTrimmer.WPF
                         VideoPlayer.Pause();
                         PlayButton.Content = _isJapanese ? "▶ 再生" : "▶ Play";
                         UpdateEncodeModeLabel();
-                        var lastSection = _sections.Last();
-                        _currentTime = lastSection.EndTime;
+                        _currentTime = _sections.Last().EndTime;
                         VideoPlayer.Position = TimeSpan.FromSeconds(_currentTime);
                     }
                 }
@@ -1790,8 +1783,7 @@ namespace SuperFastVideoTrimmer.WPF
         {
             if (SectionList.SelectedItem is SectionDisplayItem item)
             {
-                var s = item.Section;
-                _currentTime = s.StartTime;
+                _currentTime = item.Section.StartTime;
                 VideoPlayer.Position = TimeSpan.FromSeconds(_currentTime);
                 CurrentTimeLabel.Text = FormatTime(_currentTime);
                 DrawTimeline();
@@ -1969,8 +1961,8 @@ namespace SuperFastVideoTrimmer.WPF
 
             // The edge bands extend 8 px beyond the rectangle, so grabbing just outside an edge
             // still resizes instead of starting a new rectangle.
-            bool withinVertParams = mousePos.Y >= yC - threshold && mousePos.Y <= bottomC + threshold;
-            bool withinHoriParams = mousePos.X >= xC - threshold && mousePos.X <= rightC + threshold;
+            bool withinVerticalBand = mousePos.Y >= yC - threshold && mousePos.Y <= bottomC + threshold;
+            bool withinHorizontalBand = mousePos.X >= xC - threshold && mousePos.X <= rightC + threshold;
 
             // Corners are tested before single edges because a corner press also matches both edge
             // tests.
@@ -1979,10 +1971,10 @@ namespace SuperFastVideoTrimmer.WPF
             if (nearLeft && nearBottom) return CropDragMode.ResizeBottomLeft;
             if (nearRight && nearBottom) return CropDragMode.ResizeBottomRight;
 
-            if (nearLeft && withinVertParams) return CropDragMode.ResizeLeft;
-            if (nearRight && withinVertParams) return CropDragMode.ResizeRight;
-            if (nearTop && withinHoriParams) return CropDragMode.ResizeTop;
-            if (nearBottom && withinHoriParams) return CropDragMode.ResizeBottom;
+            if (nearLeft && withinVerticalBand) return CropDragMode.ResizeLeft;
+            if (nearRight && withinVerticalBand) return CropDragMode.ResizeRight;
+            if (nearTop && withinHorizontalBand) return CropDragMode.ResizeTop;
+            if (nearBottom && withinHorizontalBand) return CropDragMode.ResizeBottom;
 
             // Inside but not near borders -> Move
             if (mousePos.X > xC && mousePos.X < rightC && mousePos.Y > yC && mousePos.Y < bottomC)
@@ -2001,8 +1993,7 @@ namespace SuperFastVideoTrimmer.WPF
         /// </summary>
         private void UpdateCropCursor(System.Windows.Point mousePos)
         {
-            CropDragMode mode = GetCropDragMode(mousePos);
-            switch (mode)
+            switch (GetCropDragMode(mousePos))
             {
                 case CropDragMode.Move:
                     CropCanvas.Cursor = System.Windows.Input.Cursors.SizeAll;
@@ -2204,10 +2195,10 @@ namespace SuperFastVideoTrimmer.WPF
             double cropH = CropRect.Height;
 
             // Scale: actual video pixels per display pixel
-            double scaleX = (double)VideoPlayer.NaturalVideoWidth / displayRect.Width;
+            double scaleX = VideoPlayer.NaturalVideoWidth / displayRect.Width;
             // Source pixels per display pixel. With 1080 source rows shown in 450 display pixels,
             // scaleY is 2.4, so a 100 px high rectangle reads as 240.
-            double scaleY = (double)VideoPlayer.NaturalVideoHeight / displayRect.Height;
+            double scaleY = VideoPlayer.NaturalVideoHeight / displayRect.Height;
 
             // Truncated to int. Rounding to even sizes happens only on mouse-up, so the live label
             // can show an odd size.
@@ -2237,8 +2228,8 @@ namespace SuperFastVideoTrimmer.WPF
 
             if (CropRect.Width > 5 && CropRect.Height > 5)
             {
-                double scaleX = (double)VideoPlayer.NaturalVideoWidth / displayRect.Width;
-                double scaleY = (double)VideoPlayer.NaturalVideoHeight / displayRect.Height;
+                double scaleX = VideoPlayer.NaturalVideoWidth / displayRect.Width;
+                double scaleY = VideoPlayer.NaturalVideoHeight / displayRect.Height;
 
                 double cropLeft = Canvas.GetLeft(CropRect);
                 double cropTop = Canvas.GetTop(CropRect);
