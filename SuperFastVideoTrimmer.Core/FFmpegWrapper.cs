@@ -345,11 +345,12 @@ namespace SuperFastVideoTrimmer.Core
 
             try
             {
-                // The section is split at kNext1 and kPreEnd: the head runs from StartTime to
-                // kNext1, the body from kNext1 to kPreEnd, and the tail from kPreEnd to EndTime.
-                // For example, if kNext1 is 2.0 and kPreEnd is 4.0 for a 1.5–5.0 section, the head
-                // re-encodes 1.5–2.0, the body copies 2.0–4.0 and the tail re-encodes 4.0–5.0.
-                double kNext1 = keyframes.FindNextKeyframe(section.StartTime);
+                // The section is split at kNextStart and kPreEnd: the head runs from StartTime to
+                // kNextStart, the body from kNextStart to kPreEnd, and the tail from kPreEnd to
+                // EndTime. For example, if kNextStart is 2.0 and kPreEnd is 4.0 for a 1.5–5.0
+                // section, the head re-encodes 1.5–2.0, the body copies 2.0–4.0 and the tail
+                // re-encodes 4.0–5.0.
+                double kNextStart = keyframes.FindNextKeyframe(section.StartTime);
                 double kPreEnd = keyframes.FindPreviousKeyframe(section.EndTime);
 
                 // A boundary within 0.001 s of a keyframe counts as on it, and that side is not
@@ -362,10 +363,10 @@ namespace SuperFastVideoTrimmer.Core
 
                 // Special scenario: both boundaries fall in the SAME GOP, meaning there are no full keyframes
                 // to copy inside. Re-encode both boundaries as one continuous block!
-                bool sameGop = (needsHeadReencode && needsTailReencode && kNext1 >= kPreEnd);
-                // For example, with both cut points off keyframes, kNext1 at 3.0 and kPreEnd at
-                // 2.0, kNext1 >= kPreEnd holds. The whole section is then re-encoded in one pass
-                // rather than split into overlapping head and tail parts.
+                bool sameGop = (needsHeadReencode && needsTailReencode && kNextStart >= kPreEnd);
+                // For example, with both cut points off keyframes, kNextStart at 3.0 and kPreEnd
+                // at 2.0, kNextStart >= kPreEnd holds. The whole section is then re-encoded in one
+                // pass rather than split into overlapping head and tail parts.
                 if (sameGop)
                 {
                     string wholePart = GetTempPath(inputPath, "whole", ref fileIndex);
@@ -386,15 +387,15 @@ namespace SuperFastVideoTrimmer.Core
                 else
                 {
                     // 1. HEAD part: Re-encode from requested start up to next keyframe
-                    if (needsHeadReencode && kNext1 > section.StartTime)
+                    if (needsHeadReencode && kNextStart > section.StartTime)
                     {
-                        // The head is written only when kNext1 lies after StartTime; otherwise
+                        // The head is written only when kNextStart lies after StartTime; otherwise
                         // there is nothing between the cut and the keyframe to re-encode.
                         string headPart = GetTempPath(inputPath, "head", ref fileIndex);
                         string profileArgs = BuildProfileArgs(videoStream);
                         string cfrParam = isVfr ? " -fps_mode cfr" : "";
                         string argsHead = $"-y -ss {section.StartTime.ToString(CultureInfo.InvariantCulture)} " +
-                                          $"-to {kNext1.ToString(CultureInfo.InvariantCulture)} " +
+                                          $"-to {kNextStart.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-i \"{inputPath}\" -c:v {videoCodec}{audioParam} {profileArgs}{cfrParam} " +
                                           $"-avoid_negative_ts make_zero -async 1 \"{headPart}\"";
                         partFiles.Add(headPart);
@@ -402,12 +403,12 @@ namespace SuperFastVideoTrimmer.Core
                     }
 
                     // 2. BODY part: Lossless copy from next keyframe to previous keyframe
-                    if (kNext1 < kPreEnd)
+                    if (kNextStart < kPreEnd)
                     {
                         string bodyPart = GetTempPath(inputPath, "body", ref fileIndex);
                         // This is a stream copy with no encoder settings, so the packets between
                         // the two keyframes are kept as they are, audio included.
-                        string argsBody = $"-y -ss {kNext1.ToString(CultureInfo.InvariantCulture)} " +
+                        string argsBody = $"-y -ss {kNextStart.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-to {kPreEnd.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-i \"{inputPath}\" -c copy -avoid_negative_ts make_zero \"{bodyPart}\"";
                         partFiles.Add(bodyPart);
@@ -433,7 +434,7 @@ namespace SuperFastVideoTrimmer.Core
                 }
 
                 // The list is empty when no branch wrote a part, for example when both boundaries
-                // sit on keyframes and kNext1 is not before kPreEnd; the whole section is then
+                // sit on keyframes and kNextStart is not before kPreEnd; the whole section is then
                 // stream-copied as it is.
                 if (partFiles.Count == 0)
                 {

@@ -130,15 +130,15 @@ namespace SuperFastVideoTrimmer.WPF
                 _ffmpeg.UpdatePaths(binExe, binProbe);
 
                 // Check whether executables exist in bin
-                bool binFound = _ffmpeg.CheckAllExist();
+                bool executablesFound = _ffmpeg.CheckAllExist();
 
                 // Fallback: check executables directly in PATH if not found in bin
-                if (!binFound)
+                if (!executablesFound)
                 {
                     // Bare names are tried only when the bin pair fails; whether they are looked
                     // up on the search path depends on FFmpegWrapper.
                     _ffmpeg.UpdatePaths("ffmpeg", "ffprobe");
-                    binFound = _ffmpeg.CheckAllExist();
+                    executablesFound = _ffmpeg.CheckAllExist();
                 }
 
                 // Check whether DLLs (avcodec-58.dll) exist in any search path
@@ -170,9 +170,9 @@ namespace SuperFastVideoTrimmer.WPF
                 }
 
                 // Both parts are needed; for example, ffmpeg and ffprobe in bin with no
-                // avcodec-58.dll anywhere gives binFound true and dllsFound false, which takes the
-                // last message branch below.
-                if (binFound && dllsFound)
+                // avcodec-58.dll anywhere gives executablesFound true and dllsFound false, which
+                // takes the last message branch below.
+                if (executablesFound && dllsFound)
                 {
                     FFmpegFound = true;
                     // App's setter is private, so the flag is set through reflection; the
@@ -183,11 +183,11 @@ namespace SuperFastVideoTrimmer.WPF
                 }
                 else
                 {
-                    if (!binFound && !dllsFound)
+                    if (!executablesFound && !dllsFound)
                     {
                         StatusText.Text = _isJapanese ? "FFmpeg 4.4の実行ファイル(exe)とDLL群がまだ見つかりません。すべてのファイルを \\bin フォルダに配置してください。" : "FFmpeg 4.4 executables (exe) and DLLs not found yet. Please place all files in the \\bin folder.";
                     }
-                    else if (!binFound)
+                    else if (!executablesFound)
                     {
                         StatusText.Text = _isJapanese ? "FFmpegの実行ファイル (ffmpeg.exe, ffprobe.exe) が見つかりません。\\bin フォルダに配置されているか確認してください。" : "FFmpeg executables (ffmpeg.exe, ffprobe.exe) not found. Check if they are placed in the \\bin folder.";
                     }
