@@ -335,11 +335,11 @@ namespace SuperFastVideoTrimmer.Core
             var videoStream = metadata.Streams.FirstOrDefault(s => s.CodecType == "video");
             // The re-encoded parts are written in the source's own codecs, so they can be joined
             // to the copied body by stream copy. ffmpeg picks its default encoder for a codec name
-            // (libx264 for h264, libx265 for hevc); for opus that one is experimental, so libopus
-            // is named instead.
+            // (libx264 for h264, libx265 for hevc); for opus and vorbis that one is experimental,
+            // so libopus or libvorbis is named instead.
             var audioStream = metadata.Streams.FirstOrDefault(s => s.CodecType == "audio");
             string videoCodec = IsPlainToken(videoStream?.CodecName) ? videoStream!.CodecName : "libx264";
-            string audioParam = audioStream?.CodecName == "opus" ? " -c:a libopus" : IsPlainToken(audioStream?.CodecName) ? $" -c:a {audioStream!.CodecName}" : "";
+            string audioParam = audioStream?.CodecName is "opus" or "vorbis" ? $" -c:a lib{audioStream.CodecName}" : IsPlainToken(audioStream?.CodecName) ? $" -c:a {audioStream!.CodecName}" : "";
             var partFiles = new List<string>();
             int fileIndex = 0;
 
@@ -407,10 +407,12 @@ namespace SuperFastVideoTrimmer.Core
                     {
                         string bodyPart = GetTempPath(inputPath, "body", ref fileIndex);
                         // This is a stream copy with no encoder settings, so the packets between
-                        // the two keyframes are kept as they are, audio included.
+                        // the two keyframes are kept as they are, audio included. ffmpeg seeks a
+                        // Matroska input with B-frames to the keyframe before kNextStart, so
+                        // -copypriorss 0 drops the packets before kNextStart.
                         string argsBody = $"-y -ss {kNextStart.ToString(CultureInfo.InvariantCulture)} " +
                                           $"-to {kPreEnd.ToString(CultureInfo.InvariantCulture)} " +
-                                          $"-i \"{inputPath}\" -c copy -avoid_negative_ts make_zero \"{bodyPart}\"";
+                                          $"-i \"{inputPath}\" -c copy -copypriorss 0 -avoid_negative_ts make_zero \"{bodyPart}\"";
                         partFiles.Add(bodyPart);
                         await RunProcessAsync(_ffmpegPath, argsBody);
                     }
@@ -442,7 +444,7 @@ namespace SuperFastVideoTrimmer.Core
                     string wholePart = GetTempPath(inputPath, "copy", ref fileIndex);
                     string argsWhole = $"-y -ss {section.StartTime.ToString(CultureInfo.InvariantCulture)} " +
                                        $"-to {section.EndTime.ToString(CultureInfo.InvariantCulture)} " +
-                                       $"-i \"{inputPath}\" -c copy -avoid_negative_ts make_zero \"{wholePart}\"";
+                                       $"-i \"{inputPath}\" -c copy -copypriorss 0 -avoid_negative_ts make_zero \"{wholePart}\"";
                     partFiles.Add(wholePart);
                     await RunProcessAsync(_ffmpegPath, argsWhole);
                 }

@@ -14,7 +14,8 @@ namespace SuperFastVideoTrimmer.Tests
     /// <summary>
     /// Clips made once with ffmpeg's lavfi sources: 10 s at 25 fps with a keyframe every 2 s and
     /// an AAC tone (no B-frames, so stream copies cut cleanly), the same without audio, the same
-    /// in HEVC with an MP3 tone, and one whose frame timing changes half-way.
+    /// in HEVC with an MP3 tone, in MKV with B-frames and a Vorbis tone, and one whose frame
+    /// timing changes half-way.
     /// </summary>
     public sealed class Clips : IDisposable
     {
@@ -31,6 +32,7 @@ namespace SuperFastVideoTrimmer.Tests
             Run("ffmpeg", $"-v error -y {video} {x264} -an \"{Silent}\"");
             Run("ffmpeg", $"-v error -y {video} -f lavfi -i sine=frequency=440:duration=10 -c:v libx265 -pix_fmt yuv420p " +
                           $"-x265-params keyint=50:min-keyint=50:scenecut=0:bframes=0:log-level=error -c:a libmp3lame -shortest \"{Path.Combine(Dir, "hevc.mp4")}\"");
+            Run("ffmpeg", $"-v error -y {video} -f lavfi -i sine=frequency=440:duration=10 {x264.Replace("-bf 0", "-bf 1")} -c:a libvorbis -shortest \"{Path.Combine(Dir, "vorbis.mkv")}\"");
             Run("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=320x240:rate=25:duration=4 " +
                           $"-vf \"setpts='if(lt(N,50),N/25,2+(N-50)/5)/TB'\" -fps_mode vfr -c:v libx264 \"{Vfr}\"");
         }
@@ -168,6 +170,8 @@ namespace SuperFastVideoTrimmer.Tests
         [InlineData("main.mp4", 2.5, 3.5)]   // both ends in one GOP: one whole re-encode
         [InlineData("main.mp4", 2.0, 6.0)]   // both ends on keyframes: copy
         [InlineData("hevc.mp4", 1.0, 7.0)]   // the ends keep the source's HEVC and MP3 codecs
+        [InlineData("vorbis.mkv", 2.003, 7.0)]   // copied body (MKV seeks early), Vorbis tail
+        [InlineData("vorbis.mkv", 2.003, 6.003)] // both ends on its keyframes (3 ms in): copy
         public async Task ExecuteSmartRenderAsync_CutsTheSectionAndRemovesItsParts(string clip, double start, double end)
         {
             string input = Output(clip);
